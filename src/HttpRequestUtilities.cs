@@ -1,4 +1,9 @@
 using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace OBVAVAN.Installer
 {
@@ -24,6 +29,45 @@ namespace OBVAVAN.Installer
                 ? cacheBuster
                 : existingQuery + "&" + cacheBuster;
             return builder.Uri;
+        }
+
+        /// <summary>
+        /// Sends an uncached GET for the address and returns the response once its headers have
+        /// arrived with a success status at an address that is still HTTPS.
+        /// </summary>
+        public static async Task<HttpResponseMessage> GetWithoutCacheAsync(HttpClient httpClient, Uri uri, string description, CancellationToken cancellationToken)
+        {
+            using (var request = new HttpRequestMessage(HttpMethod.Get, AddCacheBuster(uri)))
+            {
+                request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
+                request.Headers.Pragma.ParseAdd("no-cache");
+
+                // ResponseHeadersRead stops the body from being buffered before its size is
+                // checked.
+                var response = await httpClient
+                    .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+                    .ConfigureAwait(false);
+                try
+                {
+                    response.EnsureSuccessStatusCode();
+
+                    // RequestMessage holds the final URI after redirects, so a hop to plain HTTP
+                    // is rejected even though the starting URI is HTTPS.
+                    if (response.RequestMessage == null
+                        || response.RequestMessage.RequestUri == null
+                        || response.RequestMessage.RequestUri.Scheme != Uri.UriSchemeHttps)
+                    {
+                        throw new InvalidDataException("The " + description + " was redirected to an insecure URL.");
+                    }
+
+                    return response;
+                }
+                catch
+                {
+                    response.Dispose();
+                    throw;
+                }
+            }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,7 +10,11 @@ namespace OBVAVAN.Installer
 {
     internal sealed class LauncherConfigurationLoader
     {
-        public static readonly Uri ConfigurationUri = new Uri("https://files.example/installer.json");
+        /// <summary>
+        /// OBVAVAN_CONFIGURATION_URL, when set, points the installer at another host.
+        /// </summary>
+        public static readonly Uri ConfigurationUri = new Uri(
+            Environment.GetEnvironmentVariable("OBVAVAN_CONFIGURATION_URL") ?? "https://files.example/installer.json");
         /// <summary>
         /// 64 KiB cap, checked against the declared length, the bytes actually read, and the JSON
         /// length.
@@ -32,43 +35,24 @@ namespace OBVAVAN.Installer
 
         public async Task<LauncherOptions> LoadAsync(CancellationToken cancellationToken)
         {
-            using (var request = new HttpRequestMessage(HttpMethod.Get, HttpRequestUtilities.AddCacheBuster(ConfigurationUri)))
+            using (var response = await HttpRequestUtilities
+                .GetWithoutCacheAsync(_httpClient, ConfigurationUri, "installer configuration", cancellationToken)
+                .ConfigureAwait(false))
             {
-                request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
-                request.Headers.Pragma.ParseAdd("no-cache");
-
-                // ResponseHeadersRead stops the body from being buffered before its size is
-                // checked.
-                using (var response = await _httpClient
-                    .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
-                    .ConfigureAwait(false))
+                // A declared oversize length fails early; a missing length is allowed because
+                // ReadLimitedAsync caps the body anyway.
+                if (response.Content.Headers.ContentLength.HasValue
+                    && response.Content.Headers.ContentLength.Value > MaximumConfigurationSize)
                 {
-                    response.EnsureSuccessStatusCode();
+                    throw new InvalidDataException("The installer configuration is too large.");
+                }
 
-                    // RequestMessage holds the final URI after redirects, so a hop to plain HTTP
-                    // is rejected even though the starting URI is HTTPS.
-                    if (response.RequestMessage == null
-                        || response.RequestMessage.RequestUri == null
-                        || response.RequestMessage.RequestUri.Scheme != Uri.UriSchemeHttps)
-                    {
-                        throw new InvalidDataException("The installer configuration was redirected to an insecure URL.");
-                    }
-
-                    // A declared oversize length fails early; a missing length is allowed because
-                    // ReadLimitedAsync caps the body anyway.
-                    if (response.Content.Headers.ContentLength.HasValue
-                        && response.Content.Headers.ContentLength.Value > MaximumConfigurationSize)
-                    {
-                        throw new InvalidDataException("The installer configuration is too large.");
-                    }
-
-                    using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                    {
-                        var json = await ReadLimitedAsync(stream, cancellationToken).ConfigureAwait(false);
-                        var options = Deserialize(json);
-                        options.Validate();
-                        return options;
-                    }
+                using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                {
+                    var json = await ReadLimitedAsync(stream, cancellationToken).ConfigureAwait(false);
+                    var options = Deserialize(json);
+                    options.Validate();
+                    return options;
                 }
             }
         }
