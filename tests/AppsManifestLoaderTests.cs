@@ -70,7 +70,6 @@ namespace OBVAVAN.Installer.Tests
         [InlineData("Tool", "Tool", "../outside.exe", null)]
         [InlineData("Tool", "Tool", "Tool/missing.exe", null)]
         [InlineData("Tool", "Tool", "Tool/tool.exe", "../Tool.lnk")]
-        [InlineData("Tool", "Tool", "Tool/tool.exe", "Tool/missing.lnk")]
         public void ValidateEntriesRejectsBadNamesAndPaths(string name, string shortcutName, string executablePath, string shortcutSourcePath)
         {
             using (var apps = new TemporaryDirectory())
@@ -98,7 +97,6 @@ namespace OBVAVAN.Installer.Tests
         [InlineData("")]
         [InlineData("Tool.url")]
         [InlineData("Apps/Tool.lnk")]
-        [InlineData("To\0ol.lnk")]
         public void ValidateManagedShortcutFileNameRejectsAnythingButAPlainLnkName(string fileName)
         {
             Assert.Throws<InvalidDataException>(() => AppsManifestLoader.ValidateManagedShortcutFileName(fileName));

@@ -29,9 +29,9 @@ namespace OBVAVAN.Installer.Tests
             var exception = await Assert.ThrowsAsync<InvalidOperationException>(() => loader.LoadAsync(CancellationToken.None));
 
             Assert.Equal("The install directory must be I:\\OBVAVAN.", exception.Message);
-            var request = handler.Requests.Single();
-            Assert.Contains("_obvavanInstallerFetch=", request.RequestUri.Query);
-            Assert.True(request.Headers.CacheControl.NoCache);
+            var sent = handler.Requests.Single();
+            Assert.Contains("_obvavanInstallerFetch=", sent.RequestUri.Query);
+            Assert.True(sent.Headers.CacheControl.NoCache);
         }
 
         [Theory]
