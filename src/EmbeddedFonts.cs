@@ -38,13 +38,15 @@ namespace OBVAVAN.Installer
             // underline and strikeout are drawn rather than stored in the font file.
             var requestedStyle = style & (FontStyle.Bold | FontStyle.Italic | FontStyle.Underline | FontStyle.Strikeout);
             var supportedStyle = requestedStyle & (FontStyle.Bold | FontStyle.Italic);
-            // Only Regular and Bold are loaded, so an italic request falls back to Regular, or to
-            // Bold if Regular is absent.
+            // Only Regular and Bold are loaded, so an italic request drops Italic and keeps the
+            // asked weight, falling back to Regular, or to Bold if Regular is absent.
             if (!family.IsStyleAvailable(supportedStyle))
             {
-                supportedStyle = family.IsStyleAvailable(FontStyle.Regular)
-                    ? FontStyle.Regular
-                    : FontStyle.Bold;
+                supportedStyle = family.IsStyleAvailable(supportedStyle & FontStyle.Bold)
+                    ? supportedStyle & FontStyle.Bold
+                    : family.IsStyleAvailable(FontStyle.Regular)
+                        ? FontStyle.Regular
+                        : FontStyle.Bold;
             }
 
             var effectiveStyle = supportedStyle

@@ -32,9 +32,9 @@ namespace OBVAVAN.Installer
         private static extern void SHChangeNotifyAll(uint eventId, uint flags, IntPtr item1, IntPtr item2);
 
         /// <summary>
-        /// Every existing .lnk in both the shortcuts folder and the desktop folder is deleted
-        /// first, including ones not listed in the manifest; then shortcuts are placed one at a
-        /// time in priority order.
+        /// Every existing .lnk in the shortcuts folder, and each desktop .lnk that the managed index
+        /// lists, is deleted first, including ones not listed in the manifest; then shortcuts are
+        /// placed one at a time in priority order.
         /// </summary>
         public void RefreshShortcuts(IList<AppsManifestEntry> manifestEntries, string appsDirectory, string shortcutsDirectory, string desktopDirectory, CancellationToken cancellationToken)
         {
@@ -49,7 +49,10 @@ namespace OBVAVAN.Installer
             HashSet<string> currentShortcutFiles = new HashSet<string>(resolvedEntries.Select(entry => entry.ManifestEntry.ShortcutName + ".lnk"), StringComparer.OrdinalIgnoreCase);
 
             DeleteAllShortcutFiles(shortcutsDirectory, cancellationToken);
-            DeleteAllShortcutFiles(desktopDirectory, cancellationToken);
+            foreach (string managedFileName in LoadIndex(indexPath).ShortcutFiles)
+            {
+                InstallationFileSystem.DeleteFile(Path.Combine(desktopDirectory, managedFileName), cancellationToken);
+            }
 
             for (int index = 0; index < placementOrderedEntries.Count; index++)
             {

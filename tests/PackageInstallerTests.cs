@@ -76,6 +76,23 @@ namespace OBVAVAN.Installer.Tests
         }
 
         [Fact]
+        public async Task RemovesOnlyTheDesktopShortcutsThatTheIndexLists()
+        {
+            var shortcutsDirectory = Path.Combine(_installDirectory, "Shortcuts");
+            Directory.CreateDirectory(shortcutsDirectory);
+            Directory.CreateDirectory(_desktopDirectory);
+            File.WriteAllText(Path.Combine(shortcutsDirectory, "managed-shortcuts.json"), @"{ ""ShortcutFiles"": [""Old.lnk""] }");
+            File.WriteAllText(Path.Combine(_desktopDirectory, "Old.lnk"), "old");
+            File.WriteAllText(Path.Combine(_desktopDirectory, "Mine.lnk"), "mine");
+
+            await InstallAsync(StubHttpHandler.Serving(_files));
+
+            Assert.False(File.Exists(Path.Combine(_desktopDirectory, "Old.lnk")));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(_desktopDirectory, "Mine.lnk")));
+            Assert.True(File.Exists(Path.Combine(_desktopDirectory, "Tool.lnk")));
+        }
+
+        [Fact]
         public async Task RejectsAMainPackageWhoseHashDiffers()
         {
             _options.ExpectedSha256 = new string('0', 64);
