@@ -42,11 +42,14 @@ namespace OBVAVAN.Installer
             // asked weight, falling back to Regular, or to Bold if Regular is absent.
             if (!family.IsStyleAvailable(supportedStyle))
             {
-                supportedStyle = family.IsStyleAvailable(supportedStyle & FontStyle.Bold)
-                    ? supportedStyle & FontStyle.Bold
-                    : family.IsStyleAvailable(FontStyle.Regular)
-                        ? FontStyle.Regular
-                        : FontStyle.Bold;
+                supportedStyle &= FontStyle.Bold;
+            }
+
+            if (!family.IsStyleAvailable(supportedStyle))
+            {
+                supportedStyle = family.IsStyleAvailable(FontStyle.Regular)
+                    ? FontStyle.Regular
+                    : FontStyle.Bold;
             }
 
             var effectiveStyle = supportedStyle
