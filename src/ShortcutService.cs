@@ -119,11 +119,11 @@ namespace OBVAVAN.Installer
             NotifyShellAssociationsChanged();
 
             // Names are sorted so the index content does not depend on manifest order.
-            ManagedShortcutIndex index2 = new ManagedShortcutIndex
+            ManagedShortcutIndex updatedIndex = new ManagedShortcutIndex
             {
                 ShortcutFiles = currentShortcutFiles.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList()
             };
-            WriteIndexAtomically(indexPath, index2, cancellationToken);
+            WriteIndexAtomically(indexPath, updatedIndex, cancellationToken);
         }
 
         /// <summary>
