@@ -13,7 +13,7 @@ namespace OBVAVAN.Installer
         {
             DownloadUrl = string.Empty;
             InstallDirectory = string.Empty;
-            ExecutableName = "OBVAVANMain.exe";
+            ExecutableName = PackageLayout.DefaultLaunchExecutableName;
             ExpectedSha256 = string.Empty;
             AppsDownloadUrl = string.Empty;
             AppsExpectedSha256 = string.Empty;
