@@ -30,9 +30,9 @@ namespace OBVAVAN.Installer
         // 64 hexadecimal characters; a malformed value fails validation.
         public string ExpectedSha256 { get; set; }
 
-        // Same contract as ExpectedSha256, for the second zip.
         public string AppsDownloadUrl { get; set; }
 
+        // Same contract as ExpectedSha256, for the second zip.
         public string AppsExpectedSha256 { get; set; }
 
         public string AppsManifestUrl { get; set; }
